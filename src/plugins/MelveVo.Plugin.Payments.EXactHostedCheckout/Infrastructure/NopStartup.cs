@@ -1,0 +1,39 @@
+using MelveVo.Plugin.Payments.EXactHostedCheckout.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Infrastructure;
+using Nop.Web.Framework.Infrastructure.Extensions;
+
+namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Infrastructure
+{
+    /// <summary>
+    /// Represents object for the configuring services on application startup
+    /// </summary>
+    public class NopStartup : INopStartup
+    {
+        /// <summary>
+        /// Add and configure any of the middleware
+        /// </summary>
+        /// <param name="services">Collection of service descriptors</param>
+        /// <param name="configuration">Configuration of the application</param>
+        public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
+        {
+            // Add an ExactHttpClient client config with the proxy if exists
+            services.AddHttpClient<EXactHttpClient>().WithProxy();
+        }
+
+        /// <summary>
+        /// Configure the using of added middleware
+        /// </summary>
+        /// <param name="application">Builder for configuring an application's request pipeline</param>
+        public void Configure(IApplicationBuilder application)
+        {
+        }
+
+        /// <summary>
+        /// Gets order of this startup configuration implementation
+        /// </summary>
+        public int Order => 11;
+    }
+}
