@@ -1,3 +1,4 @@
+using MelveVo.Plugin.Payments.EXactHostedCheckout.Domain;
 using MelveVo.Plugin.Payments.EXactHostedCheckout.Extentions;
 using MelveVo.Plugin.Payments.EXactHostedCheckout.Helpers;
 using Microsoft.AspNetCore.Http;
@@ -130,7 +131,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
         private string GetPath(string path)
         {
-            return "Plugins/MelveVo.Eway/" + path;
+            return "~/Plugins/Payments.EXactHostedCheckout/Views/" + path;
         }
 
         private string GetStringParameter(string ParameterName, IQueryCollection parameters)
@@ -230,7 +231,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
                 Order order = null;
 
-                if (_exacthostedcheckoutPaymentSettings.CreateOrderMode == CreateOrderModes.CreateBeforePayment)
+                if (_exacthostedcheckoutPaymentSettings.CreateOrderMode == CreateOrderMode.BeforePayment)
                 {
                     order = await _orderService.GetOrderByGuidAsync(orderGUID);
                 }
@@ -311,7 +312,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
                         if (products.Any(p => p.IsRecurring))
                             order.SubscriptionTransactionId = transactionId;
-                        else if (_exacthostedcheckoutPaymentSettings.TransactMode == TransactionModeEnum.AuthorizeCapture)
+                        else if (_exacthostedcheckoutPaymentSettings.TransactMode == TransactMode.AuthorizeAndCapture)
                         {
                             order.AuthorizationTransactionId = transactionId;
                             order.AuthorizationTransactionResult = responseCode;
@@ -329,7 +330,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
                     if (responseCode == "1")
                     {
-                        if (_exacthostedcheckoutPaymentSettings.TransactMode == TransactionModeEnum.AuthorizeCapture)
+                        if (_exacthostedcheckoutPaymentSettings.TransactMode == TransactMode.AuthorizeAndCapture)
                         {
                             await _orderProcessingService.MarkAsAuthorizedAsync(order);
                         }
@@ -408,7 +409,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                 warnings.Add(await _localizationService.GetResourceAsync("ZENDATRA.EXact.PullingPayment.Error.Empty"));
 
                 foreach (var innermostException in placeOrderResult.Errors)
-                    warnings.Add(string.Format("ZENDATRA.EXact.PullingPayment.Error.Parse.Exception", innermostException));
+                    warnings.Add(string.Format(await _localizationService.GetResourceAsync("ZENDATRA.EXact.PullingPayment.Error.Parse.Exception"), innermostException));
             }
             catch (Exception exc)
             {
@@ -529,7 +530,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
             //constant values
             form.Add("x_version", "3.1");
             form.Add("x_test_request", _exacthostedcheckoutPaymentSettings.TestMode.ToString().ToUpper());
-            form.Add("x_type", (_exacthostedcheckoutPaymentSettings.TransactMode == TransactionModeEnum.AuthorizeCapture) ? "AUTH_CAPTURE" : "AUTH_ONLY");
+            form.Add("x_type", (_exacthostedcheckoutPaymentSettings.TransactMode == TransactMode.AuthorizeAndCapture) ? "AUTH_CAPTURE" : "AUTH_ONLY");
             form.Add("x_method", "CC");
             form.Add("x_relay_url", Url.RouteUrl("ExactHostedCheckoutDRCHandler", null, _webHelper.GetCurrentRequestProtocol()));
 

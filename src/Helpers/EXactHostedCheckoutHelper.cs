@@ -19,7 +19,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Helpers
     /// <summary>
     /// Represents EXact Hosted Checkout helper
     /// </summary>
-    public class EXactHostedCheckoutHelper
+    public static class EXactHostedCheckoutHelper
     {
         /// <summary>
         /// Gets payment url
@@ -171,7 +171,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Helpers
         /// </summary>
         /// <param name="post">Form post</param>
         /// <param name="address">Address</param>
-        public static async Task AddShippingAddressAsync(RemotePostForm post, Address address)
+        public static async Task AddShippingAddressAsync(this RemotePostForm post, Address address)
         {
             if (address == null)
             {
@@ -199,7 +199,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Helpers
         /// </summary>
         /// <param name="post">Form post</param>
         /// <param name="address">Address</param>
-        public static async Task AddBillingAddressAsync(RemotePostForm post, Address address)
+        public static async Task AddBillingAddressAsync(this RemotePostForm post, Address address)
         {
             if (address == null)
             {

@@ -24,7 +24,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 {
     [AuthorizeAdmin]
     [Area(AreaNames.Admin)]
-    public class EXactHostedCheckoutSettingsController : BasePluginController
+    public class EXactHostedCheckoutController : BasePluginController
     {
         #region Fields
 
@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
         #region Ctor
 
-        public EXactHostedCheckoutSettingsController(ISettingService settingService,
+        public EXactHostedCheckoutController(ISettingService settingService,
             IPermissionService permissionService,
             ILocalizationService localizationService,
             INotificationService notificationService,
@@ -135,7 +135,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                 CreateOrderModeId = (int)EXactHostedCheckoutSettings.CreateOrderMode,
                 CreateOrderModeValues = await EXactHostedCheckoutSettings.CreateOrderMode.ToSelectListAsync(),
                 SkipPaymentInfo = EXactHostedCheckoutSettings.SkipPaymentInfo,
-                ReceiptLinkURL = string.Format("{0}/_FNC_/Nop.Plugin.Payments.EXactHostedCheckout/HandleHostedSecureResponse", storeUrl).ToLower(),
+                ReceiptLinkURL = string.Format("{0}{1}", storeUrl, EXactHostedCheckoutDefaults.ReceiptHandlerRoute).ToLower(),
                 showDebugInfo = EXactHostedCheckoutSettings.showDebugInfo,
                 SerialNumber = EXactHostedCheckoutSettings.SerialNumber,
                 IsRegisted = _testData.IsRegisted,
