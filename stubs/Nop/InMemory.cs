@@ -151,7 +151,7 @@ namespace Nop.StandIn
             {
                 var key = Key(type, property.Name);
                 if (_data.Settings.TryGetValue((key, storeId), out var text) || (storeId > 0 && _data.Settings.TryGetValue((key, 0), out text)))
-                    property.SetValue(settings, text.Length == 0 && property.PropertyType != typeof(string) ? null : NopData.FromText(text, property.PropertyType));
+                    property.SetValue(settings, NopData.FromText(text, property.PropertyType));
             }
             return settings;
         }
