@@ -15,15 +15,17 @@ namespace Example.Controllers
     public class PluginController : Controller
     {
         private readonly NopData _data;
+        private readonly PaymentPluginManager _paymentPluginManager;
 
-        public PluginController(NopData data)
+        public PluginController(NopData data, PaymentPluginManager paymentPluginManager)
         {
             _data = data;
+            _paymentPluginManager = paymentPluginManager;
         }
 
         public static async Task InstallAsync(IServiceProvider services, PluginDescriptor descriptor)
         {
-            await ActivatorUtilities.CreateInstance<PaymentPluginManager>(services).Instance(descriptor).InstallAsync();
+            await services.GetRequiredService<PaymentPluginManager>().Instance(descriptor).InstallAsync();
             descriptor.Installed = true;
         }
 
@@ -37,7 +39,7 @@ namespace Example.Controllers
                 var action = plugin.Installed ? "Uninstall" : "Install";
                 html.Append($"<form method=\"post\" action=\"/Admin/Plugin/{action}?systemName={plugin.SystemName}\">{WebUtility.HtmlEncode(plugin.FriendlyName)} <button>{action}</button></form>");
                 if (plugin.Installed)
-                    html.Append($"<a href=\"{ActivatorUtilities.CreateInstance<PaymentPluginManager>(HttpContext.RequestServices).Instance(plugin).GetConfigurationPageUrl()}\">Configure</a>");
+                    html.Append($"<a href=\"{_paymentPluginManager.Instance(plugin).GetConfigurationPageUrl()}\">Configure</a>");
             }
             return Content(html.ToString(), "text/html");
         }
@@ -53,7 +55,7 @@ namespace Example.Controllers
         public async Task<IActionResult> Uninstall(string systemName)
         {
             var descriptor = Descriptor(systemName);
-            await ActivatorUtilities.CreateInstance<PaymentPluginManager>(HttpContext.RequestServices).Instance(descriptor).UninstallAsync();
+            await _paymentPluginManager.Instance(descriptor).UninstallAsync();
             descriptor.Installed = false;
             return RedirectToAction(nameof(List));
         }

@@ -119,7 +119,8 @@ namespace Nop.StandIn
             services.AddScoped<IShoppingCartService, ShoppingCartService>();
             services.AddScoped<IOrderTotalCalculationService, OrderTotalCalculationService>();
             services.AddScoped<IOrderProcessingService, OrderProcessingService>();
-            services.AddScoped<IPaymentPluginManager, PaymentPluginManager>();
+            services.AddScoped<PaymentPluginManager>();
+            services.AddScoped<IPaymentPluginManager>(sp => sp.GetRequiredService<PaymentPluginManager>());
             services.AddScoped<IPaymentService, PaymentService>();
             return services;
         }
