@@ -125,7 +125,7 @@ namespace Tests
 
             var invalid = await shop.Browser.PostAsync(Configure, Form(("AdditionalFee", "not a number"), ("PaymentPageID", "CHANGED")));
             Assert.Equal(HttpStatusCode.OK, invalid.StatusCode);
-            Assert.Contains("The field Additional fee must be a number.", await invalid.Content.ReadAsStringAsync());
+            Assert.Contains("The value 'not a number' is not valid for Additional fee.", WebUtility.HtmlDecode(await invalid.Content.ReadAsStringAsync()));
             Assert.Equal(Shop.GatewaySetting("PaymentPageID"), (await shop.Settings.LoadSettingAsync<EXactHostedCheckoutSettings>()).PaymentPageID);
 
             shop.Data.Permissions.Clear();
@@ -148,8 +148,12 @@ namespace Tests
             Assert.Equal("text/plain", log.Content.Headers.ContentType.MediaType);
             Assert.Contains("x_invoice_num - logged-invoice", await log.Content.ReadAsStringAsync());
 
-            Assert.Equal(HttpStatusCode.Redirect, (await shop.Browser.GetAsync("/Admin/EXactHostedCheckout/ClearLogFile")).StatusCode);
-            Assert.Equal(HttpStatusCode.Redirect, (await shop.Browser.GetAsync("/Admin/EXactHostedCheckout/GetLogFile")).StatusCode);
+            foreach (var action in new[] { "ClearLogFile", "GetLogFile" })
+            {
+                var redirect = await shop.Browser.GetAsync($"/Admin/EXactHostedCheckout/{action}");
+                Assert.Equal("/Admin/Log/List", redirect.Headers.Location.ToString());
+                Assert.Equal(HttpStatusCode.OK, (await shop.Browser.GetAsync(redirect.Headers.Location)).StatusCode);
+            }
         }
     }
 }

@@ -117,6 +117,11 @@ namespace Tests
             Assert.Equal($"/checkout/completed/{shop.Order.Id}", response.Headers.Location.ToString());
             Assert.Equal(PaymentStatus.Paid, shop.Order.PaymentStatus);
             Assert.NotNull(shop.Order.CaptureTransactionId);
+
+            var again = await shop.Browser.GetAsync(response.RequestMessage.RequestUri);
+            Assert.Equal("/Home/Index", again.Headers.Location.ToString());
+            Assert.Equal(HttpStatusCode.OK, (await shop.Browser.GetAsync(again.Headers.Location)).StatusCode);
+            Assert.Single(shop.Data.OrderNotes);
         }
 
         [Fact]

@@ -75,6 +75,12 @@ namespace Example.Controllers
         }
     }
 
+    [Area("Admin")]
+    public class LogController : Controller
+    {
+        public IActionResult List() => Content("System log: no entries.");
+    }
+
     /// <summary>
     /// The order page's payment actions, the result applied to the order as nopCommerce does
     /// </summary>

@@ -84,4 +84,9 @@ namespace Example.Controllers
 
         public IActionResult Cart() => Content("Your shopping cart is empty.");
     }
+
+    public class HomeController : Controller
+    {
+        public IActionResult Index() => Content("Welcome to our store.");
+    }
 }

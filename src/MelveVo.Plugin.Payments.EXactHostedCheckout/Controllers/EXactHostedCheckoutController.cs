@@ -254,7 +254,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
             zendatraLogger.ClearLogFile();
 
-            return RedirectToAction("Log", "Setting", new { area = AreaNames.Admin });
+            return RedirectToAction("List", "Log", new { area = AreaNames.Admin });
         }
 
         public async Task<IActionResult> GetLogFile()
