@@ -12,6 +12,16 @@ namespace Tests
     {
         private const string Warning = "class=\"warning\"";
 
+        /// <summary>
+        /// The gateway's check of the form: x_fp_hash signs x_login^x_fp_sequence^x_fp_timestamp^x_amount^ with the transaction key
+        /// </summary>
+        private static void AssertSigned(List<KeyValuePair<string, string>> fields)
+        {
+            string Field(string name) => Shop.Field(fields, name);
+            var fingerprint = $"{Field("x_login")}^{Field("x_fp_sequence")}^{Field("x_fp_timestamp")}^{Field("x_amount")}^";
+            Assert.Equal(Convert.ToHexStringLower(HMACMD5.HashData(Encoding.UTF8.GetBytes("transaction-key"), Encoding.UTF8.GetBytes(fingerprint))), Field("x_fp_hash"));
+        }
+
         [Fact]
         public async Task PaymentStep_ShowsDescriptionFixedOrPercentageFeeAndTheLinkToTheHostedPage()
         {
@@ -42,10 +52,11 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Redirect_AfterPayment_PostsTheCartToTheHostedPage()
+        public async Task Redirect_AfterPayment_PostsTheCartToTheHostedPage_WithInvariantAmountsOnADecimalCommaServer()
         {
-            using var shop = new Shop();
+            using var shop = new Shop("de-DE");
             await shop.ConfigureAsync(s => s.AdditionalFee = 1.50m);
+            shop.SelectCheckoutAttribute("Gift wrapping", "Yes", 2.50m);
             await shop.Browser.GetAsync("/Checkout/Payment");
 
             var form = await shop.RedirectFormAsync();
@@ -55,56 +66,65 @@ namespace Tests
             string Field(string name) => Shop.Field(fields, name);
             Assert.Equal(Shop.GatewaySetting("PaymentPageID"), Field("x_login"));
             Assert.True(Guid.TryParse(Field("x_invoice_num"), out _));
-            Assert.Equal("100.55", Field("x_amount"));
-            var fingerprint = $"{Field("x_login")}^{Field("x_invoice_num")}^{Field("x_fp_sequence")}^100.55^";
-            Assert.Equal(Convert.ToHexStringLower(HMACMD5.HashData(Encoding.UTF8.GetBytes("transaction-key"), Encoding.UTF8.GetBytes(fingerprint))), Field("x_fp_hash"));
+            Assert.Equal("103.05", Field("x_amount"));
+            AssertSigned(fields);
             Assert.Equal(("AUTH_CAPTURE", "FALSE", "8.55", "5.00"), (Field("x_type"), Field("x_recurring_billing"), Field("x_tax"), Field("x_freight")));
-            Assert.Equal(new[] { "1<|>Blue shirt<|>Blue shirt<|>2<|>20.00<|> (Excl. Tax)", "2<|>Black jeans<|>Black jeans<|>1<|>45.50<|> (Excl. Tax)", "3<|>ZENDATRA.EXact.PaymentMethodFee<|>ZENDATRA.EXact.PaymentMethodFee<|>1<|>1.50<|> (Excl. Tax)" },
+            Assert.Equal(new[] { "1<|>Blue shirt<|>Blue shirt<|>2<|>20.00<|> (Excl. Tax)", "2<|>Black jeans<|>Black jeans<|>1<|>45.50<|> (Excl. Tax)", "3<|>ZENDATRA.EXact.Attribute<|>ZENDATRA.EXact.Attribute<|>1<|>2.50<|> (Excl. Tax)",
+                "4<|>ZENDATRA.EXact.PaymentMethodFee<|>ZENDATRA.EXact.PaymentMethodFee<|>1<|>1.50<|> (Excl. Tax)" },
                 fields.Where(f => f.Key == "x_line_item").Select(f => f.Value));
             Assert.Equal(("John", "New York", "Jane", "United States"), (Field("x_first_name"), Field("x_state"), Field("X_Ship_To_First_Name"), Field("X_Ship_To_Country")));
             Assert.Equal("http://localhost/Plugin.Payments.EXactHostedCheckout/receipt-handler", Field("x_relay_url"));
         }
 
         [Fact]
-        public async Task Confirm_BeforePayment_PlacesTheOrderAndPostsTheSameFormForIt_AgainOnRePost()
+        public async Task Confirm_BeforePayment_PlacesTheOrderAndPostsTheSameFormForIt_AgainOnRePost_WithInvariantAmountsOnADecimalCommaServer()
         {
-            using var shop = new Shop();
+            using var shop = new Shop("de-DE");
             await shop.ConfigureAsync(s => (s.CreateOrderMode, s.AdditionalFee) = (CreateOrderMode.BeforePayment, 1.50m));
+            shop.SelectCheckoutAttribute("Gift wrapping", "Yes", 2.50m);
             await shop.Browser.GetAsync("/Checkout/Payment");
 
             var form = await (await shop.Browser.PostAsync("/Checkout/Confirm", null)).Content.ReadAsStringAsync();
 
             var fields = Shop.Fields(form);
             Assert.Equal(shop.Order.OrderGuid.ToString(), Shop.Field(fields, "x_invoice_num"));
-            Assert.Equal(("100.55", PaymentStatus.Pending), (Shop.Field(fields, "x_amount"), shop.Order.PaymentStatus));
-            Assert.Equal(3, fields.Count(f => f.Key == "x_line_item"));
+            Assert.Equal(("103.05", PaymentStatus.Pending), (Shop.Field(fields, "x_amount"), shop.Order.PaymentStatus));
+            AssertSigned(fields);
+            Assert.Equal(new[] { "3<|>Gift wrapping - Yes<|>Gift wrapping - Yes<|>1<|>2.50<|> [excl tax]", "4<|>ZENDATRA.EXact.PaymentMethodFee<|>ZENDATRA.EXact.PaymentMethodFee<|>1<|>1.50<|> [excl tax]" },
+                fields.Where(f => f.Key == "x_line_item").Skip(2).Select(f => f.Value));
             Assert.Empty(shop.Data.Cart);
             var again = Shop.Fields(await (await shop.Browser.PostAsync($"/Checkout/RePostPayment/{shop.Order.Id}", null)).Content.ReadAsStringAsync());
-            Assert.Equal(fields.Where(f => f.Key != "x_fp_sequence" && f.Key != "x_fp_hash"), again.Where(f => f.Key != "x_fp_sequence" && f.Key != "x_fp_hash"));
+            Assert.Equal(fields.Where(f => f.Key != "x_fp_timestamp" && f.Key != "x_fp_hash"), again.Where(f => f.Key != "x_fp_timestamp" && f.Key != "x_fp_hash"));
         }
 
         [Fact]
-        public async Task Receipt_AfterPayment_PlacesTheOrderAuthorizedWithNoteCardAndTransaction()
+        public async Task Receipt_AfterPayment_PlacesTheOrderPaidWithNoteCardAndTransaction_AndNoOtherOrderWhenFollowedAgain()
         {
             using var shop = new Shop();
             await shop.ConfigureAsync();
             var form = await shop.RedirectFormAsync();
+            var cart = shop.Data.Cart.ToList();
 
             var response = await shop.PayAsync(form);
 
             var order = shop.Order;
             Assert.Equal($"/checkout/completed/{order.Id}", response.Headers.Location.ToString());
             Assert.Equal(Guid.Parse(Shop.Field(Shop.Fields(form), "x_invoice_num")), order.OrderGuid);
-            Assert.Equal((PaymentStatus.Authorized, 99.05m), (order.PaymentStatus, order.OrderTotal));
-            Assert.NotNull(order.AuthorizationTransactionId);
-            Assert.Null(order.CaptureTransactionId);
-            Assert.Contains($"TransactionID: {order.AuthorizationTransactionId}", shop.Data.OrderNotes.Single().Note);
+            Assert.Equal((PaymentStatus.Paid, 99.05m), (order.PaymentStatus, order.OrderTotal));
+            Assert.NotNull(order.CaptureTransactionId);
+            Assert.Contains($"TransactionID: {order.CaptureTransactionId}", shop.Data.OrderNotes.Single().Note);
             Assert.Equal("############1111", shop.Services.GetRequiredService<IEncryptionService>().DecryptText(order.CardNumber));
             Assert.Empty(shop.Data.Cart);
+
+            //the same cart again, and the same receipt: the payment was for the first order only
+            shop.Data.Cart.AddRange(cart);
+            var again = await shop.Browser.GetAsync(response.RequestMessage.RequestUri);
+            Assert.Equal("/Home/Index", again.Headers.Location.ToString());
+            Assert.Single(shop.Data.Orders);
         }
 
         [Fact]
-        public async Task Receipt_BeforePayment_AuthorizeOnly_FindsTheOrderAndMarksItPaid()
+        public async Task Receipt_BeforePayment_AuthorizeOnly_FindsTheOrderAndMarksItAuthorized()
         {
             using var shop = new Shop();
             await shop.ConfigureAsync(s => (s.CreateOrderMode, s.TransactMode) = (CreateOrderMode.BeforePayment, TransactMode.Authorize));
@@ -115,8 +135,8 @@ namespace Tests
             var response = await shop.PayAsync(form);
 
             Assert.Equal($"/checkout/completed/{shop.Order.Id}", response.Headers.Location.ToString());
-            Assert.Equal(PaymentStatus.Paid, shop.Order.PaymentStatus);
-            Assert.NotNull(shop.Order.CaptureTransactionId);
+            Assert.Equal(PaymentStatus.Authorized, shop.Order.PaymentStatus);
+            Assert.NotNull(shop.Order.AuthorizationTransactionId);
 
             var again = await shop.Browser.GetAsync(response.RequestMessage.RequestUri);
             Assert.Equal("/Home/Index", again.Headers.Location.ToString());

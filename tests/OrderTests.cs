@@ -1,3 +1,4 @@
+using MelveVo.Plugin.Payments.EXactHostedCheckout.Domain;
 using Nop.Core.Domain.Payments;
 
 namespace Tests
@@ -22,8 +23,8 @@ namespace Tests
         public async Task Refund_PartialThenTheRest_RefundsTheOrder_AndTooLargeAnAmountIsRefused()
         {
             using var shop = new Shop();
-            var order = await shop.CheckoutAsync();
-            await shop.Browser.PostAsync($"/Admin/Order/Capture/{order.Id}", null);
+            var order = await shop.CheckoutAsync(TransactMode.AuthorizeAndCapture);
+            Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
 
             await shop.Browser.PostAsync($"/Admin/Order/Refund/{order.Id}", new FormUrlEncodedContent(new Dictionary<string, string> { ["amount"] = "10" }));
             Assert.Equal((PaymentStatus.PartiallyRefunded, 10m), (order.PaymentStatus, order.RefundedAmount));

@@ -1,12 +1,15 @@
+using System.Globalization;
 using System.Net;
 using System.Text.RegularExpressions;
 using MelveVo.Plugin.Payments.EXactHostedCheckout;
+using MelveVo.Plugin.Payments.EXactHostedCheckout.Domain;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Configuration;
+using Nop.Services.Customers;
 using Nop.StandIn;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,7 +32,12 @@ namespace Tests
 
         public static string GatewaySetting(string name) => Gateway.Configuration[$"Gateway:{name}"];
 
-        public Shop() => Browser = CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        /// <param name="culture">The server's culture, e.g. one with a decimal comma; else the machine's</param>
+        public Shop(string culture = null)
+        {
+            CultureInfo.DefaultThreadCurrentCulture = culture == null ? null : new CultureInfo(culture);
+            Browser = CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        }
 
         protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("ExactGateway:Url", Gateway.Urls.First());
 
@@ -56,6 +64,17 @@ namespace Tests
             await Settings.SaveSettingAsync(settings);
         }
 
+        /// <summary>
+        /// The shopper picks a checkout attribute value that costs the price
+        /// </summary>
+        public void SelectCheckoutAttribute(string name, string value, decimal price)
+        {
+            var attribute = Data.Add(Data.CheckoutAttributes, new CheckoutAttribute { Name = name });
+            var attributeValue = Data.Add(Data.CheckoutAttributeValues, new CheckoutAttributeValue { CheckoutAttributeId = attribute.Id, Name = value, PriceAdjustment = price });
+            Data.GenericAttributes[(Data.Customers[0].Id, NopCustomerDefaults.CheckoutAttributes, Data.Stores[0].Id)] =
+                $"<Attributes><CheckoutAttribute ID=\"{attribute.Id}\"><CheckoutAttributeValue><Value>{attributeValue.Id}</Value></CheckoutAttributeValue></CheckoutAttribute></Attributes>";
+        }
+
         public static List<KeyValuePair<string, string>> Fields(string html) => Regex.Matches(html, "name=\"([^\"]*)\" value=\"([^\"]*)\"")
             .Select(m => KeyValuePair.Create(WebUtility.HtmlDecode(m.Groups[1].Value), WebUtility.HtmlDecode(m.Groups[2].Value))).ToList();
 
@@ -78,11 +97,11 @@ namespace Tests
         public async Task<string> RedirectFormAsync() => await Browser.GetStringAsync("/Plugin.Payments.EXactHostedCheckout/redirect");
 
         /// <summary>
-        /// Create-after-payment checkout through the gateway: the placed order, authorized
+        /// Create-after-payment checkout through the gateway: the placed order, authorized or paid by the mode
         /// </summary>
-        public async Task<Order> CheckoutAsync()
+        public async Task<Order> CheckoutAsync(TransactMode transactMode = TransactMode.Authorize)
         {
-            await ConfigureAsync();
+            await ConfigureAsync(s => s.TransactMode = transactMode);
             var response = await PayAsync(await RedirectFormAsync());
             Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
             return Order;

@@ -220,6 +220,10 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                     return (warnings, 0);
                 }
 
+                //a transaction pays for one order only
+                if (await _orderService.GetOrderByAuthorizationTransactionIdAndPaymentMethodAsync(transactionId, PluginLog.SystemName) != null)
+                    return (warnings, 0);
+
                 var orderGUIDString = GetStringParameter("x_invoice_num", parameters);
 
                 if (!Guid.TryParse(orderGUIDString, out var orderGUID))
@@ -312,7 +316,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
                         if (products.Any(p => p.IsRecurring))
                             order.SubscriptionTransactionId = transactionId;
-                        else if (_exacthostedcheckoutPaymentSettings.TransactMode == TransactMode.AuthorizeAndCapture)
+                        else if (_exacthostedcheckoutPaymentSettings.TransactMode == TransactMode.Authorize)
                         {
                             order.AuthorizationTransactionId = transactionId;
                             order.AuthorizationTransactionResult = responseCode;
@@ -320,6 +324,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                         }
                         else
                         {
+                            order.AuthorizationTransactionId = transactionId;
                             order.CaptureTransactionId = transactionId;
                             order.CaptureTransactionResult = responseCode;
                             order.AuthorizationTransactionCode = reasonCode;
@@ -330,7 +335,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
                     if (responseCode == "1")
                     {
-                        if (_exacthostedcheckoutPaymentSettings.TransactMode == TransactMode.AuthorizeAndCapture)
+                        if (_exacthostedcheckoutPaymentSettings.TransactMode == TransactMode.Authorize)
                         {
                             await _orderProcessingService.MarkAsAuthorizedAsync(order);
                         }
@@ -510,14 +515,15 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
             //unique id
             form.Add("x_invoice_num", orderGUIDString);
+            form.Add("x_fp_sequence", orderGUIDString);
 
             //amount
             form.Add("x_amount", cartCondition.shoppingCartTotal.Value.ToString("F2", CultureInfo.InvariantCulture));
 
-            //fp_sequence
+            //fp_timestamp
             var sequence = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
 
-            form.Add("x_fp_sequence", sequence);
+            form.Add("x_fp_timestamp", sequence);
 
             //fp_hash
             var fingerprint = MD5Extensions.GetHMACMD5(_exacthostedcheckoutPaymentSettings.PaymentPageID + "^" +
@@ -649,7 +655,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                         var qty = 1;
                         var name = string.Format("ZENDATRA.EXact.Attribute", value.Name, attribute.Name);
 
-                        form.Add("x_line_item", $"{lineItemid}<|>{name}<|>{name}<|>{qty}<|>{price}<|>{taxTitle}");
+                        form.Add("x_line_item", $"{lineItemid}<|>{name}<|>{name}<|>{qty}<|>{price.ToString("F2", CultureInfo.InvariantCulture)}<|>{taxTitle}");
 
                         lineItemid++;
                     }
@@ -675,7 +681,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                 var paymentFeeQty = 1;
                 var paymentFeeDescription = "ZENDATRA.EXact.PaymentMethodFee";
 
-                form.Add("x_line_item", $"{lineItemid}<|>{paymentFeeDescription}<|>{paymentFeeDescription}<|>{paymentFeeQty}<|>{paymentFeePrice}<|>{taxTitle}");
+                form.Add("x_line_item", $"{lineItemid}<|>{paymentFeeDescription}<|>{paymentFeeDescription}<|>{paymentFeeQty}<|>{paymentFeePrice.ToString("F2", CultureInfo.InvariantCulture)}<|>{taxTitle}");
 
                 lineItemid++;
             }

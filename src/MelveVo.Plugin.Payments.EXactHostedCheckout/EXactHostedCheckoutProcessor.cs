@@ -141,6 +141,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
             var total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(order.OrderTotal, po.PrimaryStoreCurrencyId);
 
             post.Add(EXactHostedCheckoutDefaults.X_LOGIN, _eXactHostedCheckoutSettings.PaymentPageID);
+            post.Add(EXactHostedCheckoutDefaults.X_INVOICE_NUM, order.OrderGuid.ToString());
             post.Add(EXactHostedCheckoutDefaults.FP_SEQUENCE, order.OrderGuid.ToString());
             post.Add(EXactHostedCheckoutDefaults.CHARGE_TOTAL, total.ToString("0.00", CultureInfo.InvariantCulture));
 
@@ -149,7 +150,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
             post.Add(EXactHostedCheckoutDefaults.TIME_STAMP, fingerprintTimestamp);
 
-            var fingerprint = $"{_eXactHostedCheckoutSettings.PaymentPageID}^{order.OrderGuid}^{fingerprintTimestamp}^{order.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}^";
+            var fingerprint = $"{_eXactHostedCheckoutSettings.PaymentPageID}^{order.OrderGuid}^{fingerprintTimestamp}^{total.ToString("0.00", CultureInfo.InvariantCulture)}^";
             fingerprint = fingerprint.GetHMACMD5(_eXactHostedCheckoutSettings.TransactionKey);
 
             post.Add(EXactHostedCheckoutDefaults.HASH_VALUE, fingerprint);
@@ -262,7 +263,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
                             var caQty = 1;
                             var caDescription = $"{attribute.Name} - {value.Name}";
 
-                            post.Add(EXactHostedCheckoutDefaults.LINE_ITEM, $"{i}<|>{caDescription}<|>{caDescription}<|>{caQty}<|>{caUnitPrice}<|>{taxDescription}");
+                            post.Add(EXactHostedCheckoutDefaults.LINE_ITEM, $"{i}<|>{caDescription}<|>{caDescription}<|>{caQty}<|>{caUnitPrice.ToString("0.00", CultureInfo.InvariantCulture)}<|>{taxDescription}");
                             i++;
                         }
                     }
@@ -277,7 +278,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
                 var adjustment = roundedPaymentMethodPriceAdjustment;
                 var adjustmentQty = 1;
                 var adjustmentDescription = EXactHostedCheckoutDefaults.ITEM_ADJUSTMENT_NAME;
-                post.Add(EXactHostedCheckoutDefaults.LINE_ITEM, $"{i}<|>{adjustmentDescription}<|>{adjustmentDescription}<|>{adjustmentQty}<|>{adjustment}<|>{taxDescription}");
+                post.Add(EXactHostedCheckoutDefaults.LINE_ITEM, $"{i}<|>{adjustmentDescription}<|>{adjustmentDescription}<|>{adjustmentQty}<|>{adjustment.ToString("0.00", CultureInfo.InvariantCulture)}<|>{taxDescription}");
                 i++;
             }
 
@@ -332,7 +333,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
                 // Process transaction
                 var response = await EXactHostedCheckoutHelper.GetMethodAsync(request, eXactHostedCheckoutSettings.showDebugInfo);
 
-                if (response.Transaction_Error)
+                if (response.Transaction_Error || !response.Transaction_Approved)
                 {
                     result.AddError(response.GetErrorDescription());
                 }
@@ -387,7 +388,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
                 // Process transaction
                 var response = await EXactHostedCheckoutHelper.GetMethodAsync(request, eXactHostedCheckoutSettings.showDebugInfo);
 
-                if (response.Transaction_Error)
+                if (response.Transaction_Error || !response.Transaction_Approved)
                 {
                     result.AddError(response.GetErrorDescription());
                 }
@@ -442,7 +443,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
                 // Process transaction
                 var response = await EXactHostedCheckoutHelper.GetMethodAsync(request, eXactHostedCheckoutSettings.showDebugInfo);
 
-                if (response.Transaction_Error)
+                if (response.Transaction_Error || !response.Transaction_Approved)
                 {
                     result.AddError(response.GetErrorDescription());
                 }

@@ -407,6 +407,12 @@ namespace Nop.StandIn
                 return Task.FromResult(_data.Orders.FirstOrDefault(o => o.OrderGuid == orderGuid));
         }
 
+        public Task<Order> GetOrderByAuthorizationTransactionIdAndPaymentMethodAsync(string authorizationTransactionId, string paymentMethodSystemName)
+        {
+            lock (_data.Orders)
+                return Task.FromResult(_data.Orders.FirstOrDefault(o => o.AuthorizationTransactionId == authorizationTransactionId && o.PaymentMethodSystemName == paymentMethodSystemName));
+        }
+
         public Task<IList<OrderItem>> GetOrderItemsAsync(int orderId)
         {
             lock (_data.OrderItems)

@@ -144,6 +144,7 @@ namespace Nop.Services.Orders
     public interface IOrderService
     {
         Task<Order> GetOrderByGuidAsync(Guid orderGuid);
+        Task<Order> GetOrderByAuthorizationTransactionIdAndPaymentMethodAsync(string authorizationTransactionId, string paymentMethodSystemName);
         Task<IList<OrderItem>> GetOrderItemsAsync(int orderId);
         Task UpdateOrderAsync(Order order);
         Task InsertOrderNoteAsync(OrderNote orderNote);

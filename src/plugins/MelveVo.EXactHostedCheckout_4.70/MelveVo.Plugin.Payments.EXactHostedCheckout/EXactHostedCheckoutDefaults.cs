@@ -40,9 +40,10 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
         //hosted payment page fields
         public const string X_LOGIN = "x_login";
-        public const string FP_SEQUENCE = "x_invoice_num";
+        public const string X_INVOICE_NUM = "x_invoice_num";
+        public const string FP_SEQUENCE = "x_fp_sequence";
         public const string CHARGE_TOTAL = "x_amount";
-        public const string TIME_STAMP = "x_fp_sequence";
+        public const string TIME_STAMP = "x_fp_timestamp";
         public const string HASH_VALUE = "x_fp_hash";
         public const string CURRENCY_CODE = "x_currency_code";
         public const string TEST_REQUEST = "x_test_request";
