@@ -6,6 +6,11 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
     public static class EXactHostedCheckoutDefaults
     {
         /// <summary>
+        /// Gets the plugin system name, also used for its debug log
+        /// </summary>
+        public static string SystemName => "Payments.EXactHostedCheckout";
+
+        /// <summary>
         /// Gets a name of the handler to receipt EXact Hosted Checkout response
         /// </summary>
         public static string ReceiptHandlerRoute => "Plugin.Payments.EXactHostedCheckout/receipt-handler";

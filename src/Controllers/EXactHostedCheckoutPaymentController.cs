@@ -221,7 +221,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                 }
 
                 //a transaction pays for one order only
-                if (await _orderService.GetOrderByAuthorizationTransactionIdAndPaymentMethodAsync(transactionId, PluginLog.SystemName) != null)
+                if (await _orderService.GetOrderByAuthorizationTransactionIdAndPaymentMethodAsync(transactionId, EXactHostedCheckoutDefaults.SystemName) != null)
                     return (warnings, 0);
 
                 var orderGUIDString = GetStringParameter("x_invoice_num", parameters);
@@ -395,13 +395,13 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
             try
             {
-                await _genericAttributeService.SaveAttributeAsync(await _workContext.GetCurrentCustomerAsync(), NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, (await _storeContext.GetCurrentStoreAsync()).Id);
+                await _genericAttributeService.SaveAttributeAsync(await _workContext.GetCurrentCustomerAsync(), NopCustomerDefaults.SelectedPaymentMethodAttribute, EXactHostedCheckoutDefaults.SystemName, (await _storeContext.GetCurrentStoreAsync()).Id);
 
                 var paymentInfo = new ProcessPaymentRequest
                 {
                     StoreId = (await _storeContext.GetCurrentStoreAsync()).Id,
                     CustomerId = (await _workContext.GetCurrentCustomerAsync()).Id,
-                    PaymentMethodSystemName = PluginLog.SystemName,
+                    PaymentMethodSystemName = EXactHostedCheckoutDefaults.SystemName,
                     OrderGuid = orderGuid
                 };
 
@@ -428,7 +428,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
         //when return from exacthostedcheckout
         public async Task<IActionResult> ReceiptHandler()
         {
-            var processor = await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName) as EXactHostedCheckoutProcessor;
+            var processor = await _paymentPluginManager.LoadPluginBySystemNameAsync(EXactHostedCheckoutDefaults.SystemName) as EXactHostedCheckoutProcessor;
             if (processor == null || !_paymentPluginManager.IsPluginActive(processor))
                 throw new NopException("ZENDATRA.EXact.Process.Error");
 
@@ -471,7 +471,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
         public async Task<IActionResult> RedirectToEXactHostedCheckout()
         {
-            var processor = await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName) as EXactHostedCheckoutProcessor;
+            var processor = await _paymentPluginManager.LoadPluginBySystemNameAsync(EXactHostedCheckoutDefaults.SystemName) as EXactHostedCheckoutProcessor;
 
             if (processor == null || !_paymentPluginManager.IsPluginActive(processor))
                 throw new NopException("ZENDATRA.EXact.Process.Error");
@@ -662,7 +662,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
             }
 
             //payment fee LI
-            var paymentMethodAdditionalFee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
+            var paymentMethodAdditionalFee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, EXactHostedCheckoutDefaults.SystemName);
 
             decimal paymentFeeAmount;
 

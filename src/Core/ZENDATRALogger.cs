@@ -15,7 +15,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
         public ZENDATRALogger(bool showDebugInfo = false)
         {
             _showDebugInfo              = showDebugInfo;
-            _nameSpace                  = PluginLog.SystemName;
+            _nameSpace                  = EXactHostedCheckoutDefaults.SystemName;
             _nameSpace                  = _nameSpace.Replace(".Payments.EXactHostedCheckout", ""); 
             _nameSpace                  = (_nameSpace.Length == 0) ? "Fox.EXactHostedCheckout" : _nameSpace;
             _fileProvider               = Nop.Core.Infrastructure.EngineContext.Current.Resolve<INopFileProvider>();
