@@ -55,14 +55,14 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
         public const string TXN_MODE = "x_type";
         public const string AUTHORIZE_CAPTURE_TXN = "AUTH_CAPTURE";
         public const string AUTHORIZE_TXN = "AUTH_ONLY";
-        public const string X_TXN_TYPE = "x_method";
-        public const string AUTH_ONLY_TXN = "CC";
+        public const string X_METHOD = "x_method";
+        public const string CREDIT_CARD_METHOD = "CC";
         public const string X_RELAY_URL = "x_relay_url";
-        public const string X_TYPE = "x_recurring_billing";
+        public const string RECURRING_BILLING = "x_recurring_billing";
         public const string RECUR_BILL = "TRUE";
-        public const string AUTH_CAPTURE_TYPE = "FALSE";
-        public const string INVOICE_NUMBER = "x_subscription_id";
-        public const string AMOUNT = "x_subscription_amount";
+        public const string NO_RECUR_BILL = "FALSE";
+        public const string SUBSCRIPTION_ID = "x_subscription_id";
+        public const string SUBSCRIPTION_AMOUNT = "x_subscription_amount";
         public const string RECURRING_START_DATE = "x_subscription_start_date";
         public const string RECURRING_END_DATE = "x_subscription_end_date";
         public const string CUST_ID = "x_cust_id";
@@ -71,8 +71,8 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
         public const string TAX = "x_tax";
         public const string FREIGHT = "x_freight";
         public const string DESCRIPTION = "x_description";
-        public const string RESPONSE_POST = "x_ship_to_address";
-        public const string RESPONSE_POST_VALUE = "ZENDATRA.EXact.ShipFrom ";
+        public const string SHIP_TO_ADDRESS = "x_ship_to_address";
+        public const string SHIP_FROM = "ZENDATRA.EXact.ShipFrom ";
         public const string LINE_ITEM = "x_line_item";
         public const string ITEM_ADJUSTMENT_NAME = "ZENDATRA.EXact.PaymentMethodFee";
     }

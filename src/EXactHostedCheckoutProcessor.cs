@@ -158,7 +158,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
             post.Add(EXactHostedCheckoutDefaults.CURRENCY_CODE, "USD");
             post.Add(EXactHostedCheckoutDefaults.TEST_REQUEST, _eXactHostedCheckoutSettings.TestMode.ToString().ToUpper());
             post.Add(EXactHostedCheckoutDefaults.TXN_MODE, _eXactHostedCheckoutSettings.TransactMode == TransactMode.AuthorizeAndCapture ? EXactHostedCheckoutDefaults.AUTHORIZE_CAPTURE_TXN : EXactHostedCheckoutDefaults.AUTHORIZE_TXN);
-            post.Add(EXactHostedCheckoutDefaults.X_TXN_TYPE, EXactHostedCheckoutDefaults.AUTH_ONLY_TXN);
+            post.Add(EXactHostedCheckoutDefaults.X_METHOD, EXactHostedCheckoutDefaults.CREDIT_CARD_METHOD);
             post.Add(EXactHostedCheckoutDefaults.X_RELAY_URL, urlHelper.RouteUrl(EXactHostedCheckoutDefaults.CALLBACK_ROUTE_NAME, null, _webHelper.GetCurrentRequestProtocol()));
 
             var items = await _orderService.GetOrderItemsAsync(order.Id);
@@ -166,17 +166,17 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
             if (products.Any(p => p.IsRecurring))
             {
-                post.Add(EXactHostedCheckoutDefaults.X_TYPE, EXactHostedCheckoutDefaults.RECUR_BILL);
-                post.Add(EXactHostedCheckoutDefaults.INVOICE_NUMBER, order.OrderGuid.ToString());
+                post.Add(EXactHostedCheckoutDefaults.RECURRING_BILLING, EXactHostedCheckoutDefaults.RECUR_BILL);
+                post.Add(EXactHostedCheckoutDefaults.SUBSCRIPTION_ID, order.OrderGuid.ToString());
                 var (errorMessage, cycleLength, cyclePeriod, totalCycles) = await order.GetRecurringCycleInfoAsync();
                 if (!string.IsNullOrEmpty(errorMessage))
                     throw new NopException(errorMessage);
-                post.Add(EXactHostedCheckoutDefaults.AMOUNT, total.ToString("0.00", CultureInfo.InvariantCulture));
+                post.Add(EXactHostedCheckoutDefaults.SUBSCRIPTION_AMOUNT, total.ToString("0.00", CultureInfo.InvariantCulture));
                 post.Add(EXactHostedCheckoutDefaults.RECURRING_START_DATE, RecurringProductExtentionscs.GetStartDate());
                 post.Add(EXactHostedCheckoutDefaults.RECURRING_END_DATE, RecurringProductExtentionscs.GetEndDate(cyclePeriod, cycleLength));
             }
             else
-                post.Add(EXactHostedCheckoutDefaults.X_TYPE, EXactHostedCheckoutDefaults.AUTH_CAPTURE_TYPE);
+                post.Add(EXactHostedCheckoutDefaults.RECURRING_BILLING, EXactHostedCheckoutDefaults.NO_RECUR_BILL);
 
             post.Add(EXactHostedCheckoutDefaults.CUST_ID, order.CustomerId.ToString());
 
@@ -214,7 +214,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
             if (!string.IsNullOrWhiteSpace(order.CustomOrderNumber))
                 post.Add(EXactHostedCheckoutDefaults.DESCRIPTION, order.CustomOrderNumber);
 
-            post.Add(EXactHostedCheckoutDefaults.RESPONSE_POST, $"{EXactHostedCheckoutDefaults.RESPONSE_POST_VALUE}{(await _storeContext.GetCurrentStoreAsync()).Name}");
+            post.Add(EXactHostedCheckoutDefaults.SHIP_TO_ADDRESS, $"{EXactHostedCheckoutDefaults.SHIP_FROM}{(await _storeContext.GetCurrentStoreAsync()).Name}");
 
             var taxDescription = _taxSettings.PricesIncludeTax ? " [incl tax]" : " [excl tax]";
 
