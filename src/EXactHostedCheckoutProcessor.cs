@@ -172,8 +172,8 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
                 if (!string.IsNullOrEmpty(errorMessage))
                     throw new NopException(errorMessage);
                 post.Add(EXactHostedCheckoutDefaults.SUBSCRIPTION_AMOUNT, total.ToString("0.00", CultureInfo.InvariantCulture));
-                post.Add(EXactHostedCheckoutDefaults.RECURRING_START_DATE, RecurringProductExtentionscs.GetStartDate());
-                post.Add(EXactHostedCheckoutDefaults.RECURRING_END_DATE, RecurringProductExtentionscs.GetEndDate(cyclePeriod, cycleLength));
+                post.Add(EXactHostedCheckoutDefaults.RECURRING_START_DATE, RecurringProductExtensions.GetStartDate());
+                post.Add(EXactHostedCheckoutDefaults.RECURRING_END_DATE, RecurringProductExtensions.GetEndDate(cyclePeriod, cycleLength));
             }
             else
                 post.Add(EXactHostedCheckoutDefaults.RECURRING_BILLING, EXactHostedCheckoutDefaults.NO_RECUR_BILL);

@@ -552,8 +552,8 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                     throw new NopException(error);
 
                 form.Add("x_subscription_amount", cartCondition.shoppingCartTotal.Value.ToString("F2", CultureInfo.InvariantCulture));
-                form.Add("x_subscription_start_date", RecurringProductExtentionscs.GetStartDate());
-                form.Add("x_subscription_end_date", RecurringProductExtentionscs.GetEndDate(cyclePeriod, cycleLength));
+                form.Add("x_subscription_start_date", RecurringProductExtensions.GetStartDate());
+                form.Add("x_subscription_end_date", RecurringProductExtensions.GetEndDate(cyclePeriod, cycleLength));
             }
             else
                 form.Add("x_recurring_billing", "FALSE");

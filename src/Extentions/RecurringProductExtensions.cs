@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Extentions
     /// <summary>
     /// Represents the subscription dates and cycle info of recurring products
     /// </summary>
-    public static class RecurringProductExtentionscs
+    public static class RecurringProductExtensions
     {
         private const string DATE_FORMAT = "yyyy-MM-dd";
 
