@@ -136,9 +136,9 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
             var order = postProcessPaymentRequest.Order;
 
-            var po = await _settingService.LoadSettingAsync<CurrencySettings>(order.StoreId);
+            var currencySettings = await _settingService.LoadSettingAsync<CurrencySettings>(order.StoreId);
 
-            var total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(order.OrderTotal, po.PrimaryStoreCurrencyId);
+            var total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(order.OrderTotal, currencySettings.PrimaryStoreCurrencyId);
 
             post.Add(EXactHostedCheckoutDefaults.X_LOGIN, _eXactHostedCheckoutSettings.PaymentPageID);
             post.Add(EXactHostedCheckoutDefaults.X_INVOICE_NUM, order.OrderGuid.ToString());
@@ -193,7 +193,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
             if (order.OrderTax > 0)
             {
-                var taxPS = await EXactHostedCheckoutHelper.GetOrderTotalAsync(order.OrderTax, po.PrimaryStoreCurrencyId);
+                var taxPS = await EXactHostedCheckoutHelper.GetOrderTotalAsync(order.OrderTax, currencySettings.PrimaryStoreCurrencyId);
                 post.Add(EXactHostedCheckoutDefaults.TAX, taxPS.ToString("0.00", CultureInfo.InvariantCulture));
             }
 
@@ -206,7 +206,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
                 else
                     freightPS = order.OrderShippingExclTax;
 
-                total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(freightPS, po.PrimaryStoreCurrencyId);
+                total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(freightPS, currencySettings.PrimaryStoreCurrencyId);
 
                 post.Add(EXactHostedCheckoutDefaults.FREIGHT, total.ToString("0.00", CultureInfo.InvariantCulture));
             }
@@ -230,7 +230,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
                 var itemUnitPrice = _taxSettings.PricesIncludeTax ? orderItem.UnitPriceInclTax : orderItem.UnitPriceExclTax;
 
-                total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(itemUnitPrice, po.PrimaryStoreCurrencyId);
+                total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(itemUnitPrice, currencySettings.PrimaryStoreCurrencyId);
 
                 var unitPrice = Math.Round(total, 2).ToString("0.00", CultureInfo.InvariantCulture);
                 var qty = orderItem.Quantity.ToString("F", CultureInfo.InvariantCulture);
@@ -258,7 +258,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
                         if (attributePrice != decimal.Zero)
                         {
-                            var caPrice = await EXactHostedCheckoutHelper.GetOrderTotalAsync(attributePrice, po.PrimaryStoreCurrencyId);
+                            var caPrice = await EXactHostedCheckoutHelper.GetOrderTotalAsync(attributePrice, currencySettings.PrimaryStoreCurrencyId);
                             var caUnitPrice = Math.Round(caPrice, 2);
                             var caQty = 1;
                             var caDescription = $"{attribute.Name} - {value.Name}";
@@ -271,7 +271,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
             }
 
             var paymentMethodAdditionalFee = _taxSettings.PricesIncludeTax ? order.PaymentMethodAdditionalFeeInclTax : order.PaymentMethodAdditionalFeeExclTax;
-            total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(paymentMethodAdditionalFee, po.PrimaryStoreCurrencyId);
+            total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(paymentMethodAdditionalFee, currencySettings.PrimaryStoreCurrencyId);
             var roundedPaymentMethodPriceAdjustment = Math.Round(total, 2);
             if (roundedPaymentMethodPriceAdjustment > decimal.Zero)
             {
@@ -311,9 +311,9 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
             var eXactHostedCheckoutSettings = (await _settingService.LoadSettingAsync<EXactHostedCheckoutSettings>(order.StoreId)).DecryptCredentials();
 
-            var po = await _settingService.LoadSettingAsync<CurrencySettings>(order.StoreId);
+            var currencySettings = await _settingService.LoadSettingAsync<CurrencySettings>(order.StoreId);
 
-            var total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(order.OrderTotal, po.PrimaryStoreCurrencyId);
+            var total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(order.OrderTotal, currencySettings.PrimaryStoreCurrencyId);
 
             var request = new EXactRequest
             {
@@ -366,9 +366,9 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
             var eXactHostedCheckoutSettings = (await _settingService.LoadSettingAsync<EXactHostedCheckoutSettings>(order.StoreId)).DecryptCredentials();
 
-            var po = await _settingService.LoadSettingAsync<CurrencySettings>(order.StoreId);
+            var currencySettings = await _settingService.LoadSettingAsync<CurrencySettings>(order.StoreId);
 
-            var total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(refundPaymentRequest.AmountToRefund, po.PrimaryStoreCurrencyId);
+            var total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(refundPaymentRequest.AmountToRefund, currencySettings.PrimaryStoreCurrencyId);
 
             var request = new EXactRequest
             {
@@ -421,9 +421,9 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
             var eXactHostedCheckoutSettings = (await _settingService.LoadSettingAsync<EXactHostedCheckoutSettings>(order.StoreId)).DecryptCredentials();
 
-            var po = await _settingService.LoadSettingAsync<CurrencySettings>(order.StoreId);
+            var currencySettings = await _settingService.LoadSettingAsync<CurrencySettings>(order.StoreId);
 
-            var total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(order.OrderTotal, po.PrimaryStoreCurrencyId);
+            var total = await EXactHostedCheckoutHelper.GetOrderTotalAsync(order.OrderTotal, currencySettings.PrimaryStoreCurrencyId);
 
             var request = new EXactRequest
             {

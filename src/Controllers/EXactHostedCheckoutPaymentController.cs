@@ -521,14 +521,14 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
             form.Add("x_amount", cartCondition.shoppingCartTotal.Value.ToString("F2", CultureInfo.InvariantCulture));
 
             //fp_timestamp
-            var sequence = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+            var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
 
-            form.Add("x_fp_timestamp", sequence);
+            form.Add("x_fp_timestamp", timestamp);
 
             //fp_hash
             var fingerprint = MD5Extensions.GetHMACMD5(_exacthostedcheckoutPaymentSettings.PaymentPageID + "^" +
                                                        orderGUIDString + "^" +
-                                                       sequence + "^" +
+                                                       timestamp + "^" +
                                                        cartCondition.shoppingCartTotal.Value.ToString("F2", CultureInfo.InvariantCulture) + "^",
                                                            _exacthostedcheckoutPaymentSettings.TransactionKey);
             form.Add("x_fp_hash", fingerprint);
@@ -578,19 +578,19 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                 form.Add("x_tax", tax.ToString("F2", CultureInfo.InvariantCulture));
             }
 
-            decimal? subtotal;
+            decimal? shippingTotal;
 
             if (_taxSettings.PricesIncludeTax)
-                subtotal = (await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(cart, true)).shippingTotal;
+                shippingTotal = (await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(cart, true)).shippingTotal;
             else
-                subtotal = (await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(cart, false)).shippingTotal;
+                shippingTotal = (await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(cart, false)).shippingTotal;
 
-            if (!subtotal.HasValue)
+            if (!shippingTotal.HasValue)
                 throw new NopException("ZENDATRA.EXact.Shipping.Error");
 
-            if (subtotal.HasValue && subtotal.Value > decimal.Zero)
+            if (shippingTotal.HasValue && shippingTotal.Value > decimal.Zero)
             {
-                var shipping = await EXactHostedCheckoutHelper.GetOrderTotalAsync(subtotal.Value, _currencySettings.PrimaryStoreCurrencyId);
+                var shipping = await EXactHostedCheckoutHelper.GetOrderTotalAsync(shippingTotal.Value, _currencySettings.PrimaryStoreCurrencyId);
 
                 form.Add("x_freight", shipping.ToString("F2", CultureInfo.InvariantCulture));
             }

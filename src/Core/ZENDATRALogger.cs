@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
         private readonly INopFileProvider _fileProvider;
         private readonly bool _showDebugInfo;
         private string _nameSpace;
-        private string _logDir;  
+        private string _logFilePath;  
 
         public ZENDATRALogger(bool showDebugInfo = false)
         {
@@ -19,7 +19,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
             _nameSpace                  = _nameSpace.Replace(".Payments.EXactHostedCheckout", ""); 
             _nameSpace                  = (_nameSpace.Length == 0) ? "Fox.EXactHostedCheckout" : _nameSpace;
             _fileProvider               = Nop.Core.Infrastructure.EngineContext.Current.Resolve<INopFileProvider>();
-            _logDir                     = _fileProvider.MapPath(@"logs\" + _nameSpace + ".log");
+            _logFilePath                = _fileProvider.MapPath(@"logs\" + _nameSpace + ".log");
         }
 
         public async Task LogMessageAsync(string message)
@@ -32,17 +32,17 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
                 try
                 {
-                    if (_fileProvider.FileExists(_logDir))
+                    if (_fileProvider.FileExists(_logFilePath))
                     {
-                        if (_fileProvider.FileLength(_logDir) > 1024 * 1024 * 10) //10 MB
+                        if (_fileProvider.FileLength(_logFilePath) > 1024 * 1024 * 10) //10 MB
                         {
-                            _fileProvider.DeleteFile(_logDir);
+                            _fileProvider.DeleteFile(_logFilePath);
                         }
                     }
                 }
                 catch { }
 
-                using (FileStream stream = new FileStream(_logDir, FileMode.Append, FileAccess.Write,FileShare.Read))
+                using (FileStream stream = new FileStream(_logFilePath, FileMode.Append, FileAccess.Write,FileShare.Read))
                 {
                     using (StreamWriter writer = new StreamWriter(stream))
                     {
@@ -58,9 +58,9 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
         {
             try
             {
-                if (_fileProvider.FileExists(_logDir))
+                if (_fileProvider.FileExists(_logFilePath))
                 {
-                    _fileProvider.DeleteFile(_logDir);
+                    _fileProvider.DeleteFile(_logFilePath);
                 }
             }
             catch{}
@@ -68,15 +68,15 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
 
         public string GetLogFilePath()
         {
-            return _logDir;
+            return _logFilePath;
         }
 
         public async Task<Byte[]> ReadAllBytesAsync()
         {
             try
             {
-                if (!_fileProvider.FileExists(_logDir)) return null;
-                return await _fileProvider.ReadAllBytesAsync(_logDir);
+                if (!_fileProvider.FileExists(_logFilePath)) return null;
+                return await _fileProvider.ReadAllBytesAsync(_logFilePath);
             }
             catch 
             {

@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Helpers
             nodeChild.InnerText = eXactRequest.DollarAmount.ToString("F", CultureInfo.InvariantCulture);
             rootNode.AppendChild(nodeChild);
 
-            var js = doc.OuterXml;
+            var xmlRequest = doc.OuterXml;
 
             if (saveToLog)
             {
@@ -93,7 +93,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Helpers
 
             try
             {
-                var result2 = await client.RequestClientApiAsync(GetApiUrl(eXactRequest.UseSandbox), js);
+                var xmlResponse = await client.RequestClientApiAsync(GetApiUrl(eXactRequest.UseSandbox), xmlRequest);
 
                 if (saveToLog)
                 {
@@ -101,14 +101,14 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Helpers
 
                     var sbRequest = new StringBuilder();
                     sbRequest.AppendLine("====Client Response Serialize====");
-                    sbRequest.AppendLine($"ClientApi: {result2}");
+                    sbRequest.AppendLine($"ClientApi: {xmlResponse}");
                     await zendatraLogger.LogMessageAsync(sbRequest.ToString());
                 }
 
-                if (!string.IsNullOrWhiteSpace(result2))
+                if (!string.IsNullOrWhiteSpace(xmlResponse))
                 {
                     var serializer = new XmlSerializer(typeof(EXactResponse));
-                    using var sr = new StringReader(result2);
+                    using var sr = new StringReader(xmlResponse);
                     result = (EXactResponse)serializer.Deserialize(sr);
 
                     return result;
@@ -121,7 +121,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Helpers
                     var errorResponse = (HttpWebResponse)exception.Response;
 
                     using var sr = new StreamReader(errorResponse.GetResponseStream());
-                    var result2 = await sr.ReadToEndAsync();
+                    var xmlResponse = await sr.ReadToEndAsync();
 
                     if (saveToLog)
                     {
@@ -129,11 +129,11 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Helpers
 
                         var sbRequest = new StringBuilder();
                         sbRequest.AppendLine("====Client Response Serialize====");
-                        sbRequest.AppendLine($"ClientApi: {result2}");
+                        sbRequest.AppendLine($"ClientApi: {xmlResponse}");
                         await zendatraLogger.LogMessageAsync(sbRequest.ToString());
                     }
 
-                    result.Error_Description = result2;
+                    result.Error_Description = xmlResponse;
                 }
                 catch (Exception ex)
                 {
