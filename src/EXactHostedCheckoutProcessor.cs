@@ -145,8 +145,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
             post.Add(EXactHostedCheckoutDefaults.FP_SEQUENCE, order.OrderGuid.ToString());
             post.Add(EXactHostedCheckoutDefaults.CHARGE_TOTAL, total.ToString("0.00", CultureInfo.InvariantCulture));
 
-            var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var fingerprintTimestamp = timestamp.ToString();
+            var fingerprintTimestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
 
             post.Add(EXactHostedCheckoutDefaults.TIME_STAMP, fingerprintTimestamp);
 
@@ -275,10 +274,9 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
             var roundedPaymentMethodPriceAdjustment = Math.Round(total, 2);
             if (roundedPaymentMethodPriceAdjustment > decimal.Zero)
             {
-                var adjustment = roundedPaymentMethodPriceAdjustment;
                 var adjustmentQty = 1;
                 var adjustmentDescription = EXactHostedCheckoutDefaults.ITEM_ADJUSTMENT_NAME;
-                post.Add(EXactHostedCheckoutDefaults.LINE_ITEM, $"{i}<|>{adjustmentDescription}<|>{adjustmentDescription}<|>{adjustmentQty}<|>{adjustment.ToString("0.00", CultureInfo.InvariantCulture)}<|>{taxDescription}");
+                post.Add(EXactHostedCheckoutDefaults.LINE_ITEM, $"{i}<|>{adjustmentDescription}<|>{adjustmentDescription}<|>{adjustmentQty}<|>{roundedPaymentMethodPriceAdjustment.ToString("0.00", CultureInfo.InvariantCulture)}<|>{taxDescription}");
                 i++;
             }
 

@@ -368,14 +368,12 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
             var warnings = new List<string>();
 
             if (showDebugInfo)
-                await LogMessageAsync(string.Format($"{nameof(GetNewOrderAsync)} - Try to get order"));
-
-            var shoppingCartService = _shoppingCartService;
+                await LogMessageAsync($"{nameof(GetNewOrderAsync)} - Try to get order");
 
             var currentCustomer = await _workContext.GetCurrentCustomerAsync();
             var currentStore = await _storeContext.GetCurrentStoreAsync();
 
-            var cartitems = await shoppingCartService.GetShoppingCartAsync(currentCustomer, Nop.Core.Domain.Orders.ShoppingCartType.ShoppingCart, currentStore.Id);
+            var cartitems = await _shoppingCartService.GetShoppingCartAsync(currentCustomer, ShoppingCartType.ShoppingCart, currentStore.Id);
 
             if (!cartitems.Any())
             {
@@ -494,11 +492,9 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                 return View(GetPath("ExactWarning.cshtml"), errormodel);
             }
 
-            var tempTotal = await EXactHostedCheckoutHelper.GetOrderTotalAsync(cartCondition.shoppingCartTotal.Value, _currencySettings.PrimaryStoreCurrencyId);
+            cartCondition.shoppingCartTotal = await EXactHostedCheckoutHelper.GetOrderTotalAsync(cartCondition.shoppingCartTotal.Value, _currencySettings.PrimaryStoreCurrencyId);
 
-            cartCondition.shoppingCartTotal = tempTotal;
-
-            var sourceUri = new System.Uri(EXactHostedCheckoutHelper.GetPaymentUrl(_exacthostedcheckoutPaymentSettings.UseSandbox));
+            var sourceUri = new Uri(EXactHostedCheckoutHelper.GetPaymentUrl(_exacthostedcheckoutPaymentSettings.UseSandbox));
 
             var form = new RemotePostForm()
             {
@@ -506,9 +502,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
                 Method = "POST",
             };
 
-            var OrderGUID = System.Guid.NewGuid();
-
-            var orderGUIDString = OrderGUID.ToString();
+            var orderGUIDString = Guid.NewGuid().ToString();
 
             //formitems
             form.Add("x_login", _exacthostedcheckoutPaymentSettings.PaymentPageID);
@@ -677,11 +671,10 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout.Controllers
 
             if (paymentFeeAmount > decimal.Zero)
             {
-                var paymentFeePrice = paymentFeeAmount;
                 var paymentFeeQty = 1;
                 var paymentFeeDescription = "ZENDATRA.EXact.PaymentMethodFee";
 
-                form.Add("x_line_item", $"{lineItemid}<|>{paymentFeeDescription}<|>{paymentFeeDescription}<|>{paymentFeeQty}<|>{paymentFeePrice.ToString("F2", CultureInfo.InvariantCulture)}<|>{taxTitle}");
+                form.Add("x_line_item", $"{lineItemid}<|>{paymentFeeDescription}<|>{paymentFeeDescription}<|>{paymentFeeQty}<|>{paymentFeeAmount.ToString("F2", CultureInfo.InvariantCulture)}<|>{taxTitle}");
 
                 lineItemid++;
             }

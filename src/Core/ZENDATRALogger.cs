@@ -18,7 +18,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
             _nameSpace                  = EXactHostedCheckoutDefaults.SystemName;
             _nameSpace                  = _nameSpace.Replace(".Payments.EXactHostedCheckout", ""); 
             _nameSpace                  = (_nameSpace.Length == 0) ? "Fox.EXactHostedCheckout" : _nameSpace;
-            _fileProvider               = Nop.Core.Infrastructure.EngineContext.Current.Resolve<INopFileProvider>();
+            _fileProvider               = EngineContext.Current.Resolve<INopFileProvider>();
             _logFilePath                = _fileProvider.MapPath(@"logs\" + _nameSpace + ".log");
         }
 
@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Payments.EXactHostedCheckout
             {
                 if ( _showDebugInfo == false ) return;
 
-                message                 = String.Format("{0} {1}{2}", DateTime.Now.ToString("MM/dd/yy HH:mm:ss:fff tt"), System.Environment.NewLine, message);
+                message                 = String.Format("{0} {1}{2}", DateTime.Now.ToString("MM/dd/yy HH:mm:ss:fff tt"), Environment.NewLine, message);
 
                 try
                 {
